@@ -28,7 +28,10 @@ pausa_hasta = 0.0
 
 
 def decir(linea):
-    print(linea, flush=True)
+    try:
+        print(linea, flush=True)
+    except OSError:
+        pass  # the launcher that read this output is gone; an engine left running still answers
 
 
 def leer_trabajos():
