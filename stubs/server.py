@@ -110,7 +110,8 @@ def minutos_de_pausa():
 def pagina():
     filas = "".join("<li>%s: %s &rarr; %s</li>" % tuple(html.escape(str(t.get(k, ""))) for k in ("nombre", "origen", "destino"))
                     for t in leer_trabajos())
-    pausa = "Copias automáticas en pausa %d minutos más." % minutos_de_pausa() if minutos_de_pausa() else "Copias automáticas activas."
+    minutos = minutos_de_pausa()
+    pausa = "Copias automáticas en pausa %d minutos más." % minutos if minutos else "Copias automáticas activas."
     with cerrojo:
         hechas = "".join("<tr>%s</tr>" % "".join("<td>%s</td>" % html.escape(str(h[k]))
                                                   for k in ("nombre", "hora", "archivos", "bytes", "resultado"))
