@@ -3,40 +3,41 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Xunit;
+using static CopieX.Tests.Lanzador;
 
 namespace CopieX.Tests
 {
     public class ArranqueTests
     {
-        static readonly string Registro = Path.Combine(Lanzador.Local, "lanzador.log");
+        static readonly string Registro = Path.Combine(Local, "lanzador.log");
 
         [Fact]
         public void SinMotorInstaladoNoArranca()
         {
-            Lanzador.Reiniciar(Lanzador.Temporal());
+            Reiniciar(Temporal());
             try
             {
-                var error = Assert.ThrowsAny<Exception>(() => Lanzador.Llamar("Arrancar", new object[] { null }));
+                var error = Assert.ThrowsAny<Exception>(() => Llamar("Arrancar", new object[] { null }));
                 Assert.StartsWith("No encuentro el motor de CopieX", error.Message);
             }
-            finally { Lanzador.Llamar("Apagar"); }
+            finally { Llamar("Apagar"); }
         }
 
         [Fact]
         public void ArrancaElMotorYLoApaga()
         {
-            Lanzador.Reiniciar(Lanzador.Instalado);
+            Reiniciar(Instalado);
             File.Delete(Registro);
             Process motor;
             try
             {
-                Lanzador.Llamar("Arrancar", new object[] { null });
-                int puerto = (int)Lanzador.Campo("puerto");
+                Llamar("Arrancar", new object[] { null });
+                int puerto = (int)Campo("puerto");
                 Assert.InRange(puerto, 8795, 8805);
-                Assert.Equal(puerto, Lanzador.Llamar("BuscarMotor"));
-                motor = (Process)Lanzador.Campo("motor");
+                Assert.Equal(puerto, Llamar("BuscarMotor"));
+                motor = (Process)Campo("motor");
             }
-            finally { Lanzador.Llamar("Apagar"); }
+            finally { Llamar("Apagar"); }
             Assert.True(motor.HasExited);
             string[] lineas = File.ReadAllLines(Registro);
             Assert.EndsWith(" arranque", lineas.First());
@@ -47,25 +48,25 @@ namespace CopieX.Tests
         [Fact]
         public void SustituyeAlMotorQueQuedoAbierto()
         {
-            Lanzador.Reiniciar(Lanzador.Instalado);
-            var psi = new ProcessStartInfo("python", "\"" + Path.Combine(Lanzador.Instalado, "app", "server.py") + "\"");
+            Reiniciar(Instalado);
+            var psi = new ProcessStartInfo("python", "\"" + Path.Combine(Instalado, "app", "server.py") + "\"");
             psi.UseShellExecute = false;
             psi.RedirectStandardOutput = psi.RedirectStandardError = true;
-            psi.EnvironmentVariables["COPIEX_PUERTO"] = Lanzador.Llamar("PuertoLibre").ToString();
+            psi.EnvironmentVariables["COPIEX_PUERTO"] = Llamar("PuertoLibre").ToString();
             using (var anterior = Process.Start(psi))
             {
                 try
                 {
-                    for (int i = 0; i < 40 && (int)Lanzador.Llamar("BuscarMotor") == 0; i++) System.Threading.Thread.Sleep(250);
-                    Lanzador.Llamar("Arrancar", new object[] { null });
+                    Esperar(() => (int)Llamar("BuscarMotor") > 0);
+                    Llamar("Arrancar", new object[] { null });
                     Assert.True(anterior.WaitForExit(5000));
-                    var motor = (Process)Lanzador.Campo("motor");
+                    var motor = (Process)Campo("motor");
                     Assert.False(motor.HasExited);
-                    Assert.Equal(Lanzador.Campo("puerto"), Lanzador.Llamar("BuscarMotor"));
+                    Assert.Equal(Campo("puerto"), Llamar("BuscarMotor"));
                 }
                 finally
                 {
-                    Lanzador.Llamar("Apagar");
+                    Llamar("Apagar");
                     if (!anterior.HasExited) anterior.Kill();
                 }
             }
@@ -74,16 +75,16 @@ namespace CopieX.Tests
         [Fact]
         public void UnMotorQueSaleEnseguidaHaceFallarElArranque()
         {
-            string raiz = Lanzador.Temporal();
+            string raiz = Temporal();
             Directory.CreateDirectory(Path.Combine(raiz, "app"));
             File.WriteAllText(Path.Combine(raiz, "app", "server.py"), "import sys\nsys.exit(3)\n");
-            Lanzador.Reiniciar(raiz);
+            Reiniciar(raiz);
             try
             {
-                var error = Assert.ThrowsAny<Exception>(() => Lanzador.Llamar("Arrancar", new object[] { null }));
+                var error = Assert.ThrowsAny<Exception>(() => Llamar("Arrancar", new object[] { null }));
                 Assert.Equal("CopieX no ha podido arrancar.\n\nRevisa " + Registro, error.Message);
             }
-            finally { Lanzador.Llamar("Apagar"); }
+            finally { Llamar("Apagar"); }
         }
     }
 }
