@@ -355,7 +355,8 @@ namespace CopieX
             // Every engine output and error line goes to the launcher log.
             motor.OutputDataReceived += (s, a) => { if (a.Data != null) Escribir(a.Data); };
             motor.ErrorDataReceived += (s, a) => { if (a.Data != null) Escribir(a.Data); };
-            motor.Start();
+            // A process that never started is dropped, so Apagar has nothing to stop.
+            try { motor.Start(); } catch { motor = null; throw; }
             Trabajo.Asignar(motor);
 
             // Reading starts after the handlers are attached; unread redirected pipes could fill

@@ -86,5 +86,19 @@ namespace CopieX.Tests
             }
             finally { Llamar("Apagar"); }
         }
+
+        [Fact]
+        public void UnMotorQueNoSeLanzaDejaCerrarElRegistro()
+        {
+            string raiz = Temporal();
+            Directory.CreateDirectory(Path.Combine(raiz, "app"));
+            Directory.CreateDirectory(Path.Combine(raiz, "python"));
+            File.WriteAllText(Path.Combine(raiz, "app", "server.py"), "");
+            File.WriteAllText(Path.Combine(raiz, "python", "python.exe"), "");
+            Reiniciar(raiz);
+            Assert.ThrowsAny<Exception>(() => Llamar("Arrancar", new object[] { null }));
+            Llamar("Apagar");
+            Assert.EndsWith(" cierre", File.ReadAllLines(Registro).Last());
+        }
     }
 }
