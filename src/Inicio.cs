@@ -79,10 +79,10 @@ namespace CopieX {
         protected override void OnHandleCreated(EventArgs e) {
             base.OnHandleCreated(e);
             try {
-                int cero = 2;
+                int esquinasRedondas = 2;
                 // The returned HRESULT is ignored, so a system that rejects attribute 33 keeps its
                 // default corners.
-                DwmSetWindowAttribute(Handle, 33 /*DWMWA_WINDOW_CORNER_PREFERENCE*/, ref cero, 4);
+                DwmSetWindowAttribute(Handle, 33 /*DWMWA_WINDOW_CORNER_PREFERENCE*/, ref esquinasRedondas, 4);
             } catch { }
         }
         protected override void OnFormClosed(FormClosedEventArgs e) {
