@@ -1003,8 +1003,7 @@ namespace CopieX
                 }
             }
             catch { return; }
-            string final = texto;
-            hiloUi.BeginInvoke(new MethodInvoker(() => icono.Text = final));
+            hiloUi.BeginInvoke(new MethodInvoker(() => icono.Text = texto));
         }
 
         static string Desescapar(string s)
