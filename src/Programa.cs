@@ -380,7 +380,7 @@ namespace CopieX
             // died.
             if (!EsperarMotor(puerto, 40))
                 throw new Exception("CopieX no ha podido arrancar." +
-                    (motor.HasExited ? "\n\nRevisa " + Path.Combine(local, "lanzador.log") : ""));
+                    (motor.HasExited ? "\n\nRevisa " + ruta : ""));
         }
 
         // Busca Python ≥ 3.9: primero el incrustado y, si no está, el del sistema.
